@@ -79,7 +79,7 @@ internal sealed class PongWindow : IDisposable
 			{
 				// 32x32 pixels at one bit each makes 128 bytes per plane.
 				byte[] and = new byte[128]; Array.Fill(and, (byte)0xFF);
-				IntPtr h = CreateCursor(0, 0, 0, 32, 32, and, new byte[128]);
+				IntPtr h = CreateCursor(IntPtr.Zero, 0, 0, 32, 32, and, new byte[128]);
 				// If the cursor cannot be created, the default arrow is used, so the pointer stays
 				// visible.
 				_blank = h != IntPtr.Zero ? new Cursor(h) : Cursors.Default;

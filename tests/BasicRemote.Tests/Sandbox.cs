@@ -1,0 +1,21 @@
+using System;
+using System.IO;
+
+namespace BasicRemote.Tests;
+
+// The settings folder of every test run is a fresh one under the temp folder, and no update
+// looks anywhere, so a run never touches the user's own config.ini.
+public abstract class Sandboxed
+{
+    public static readonly string Home = Path.Combine(Path.GetTempPath(), "basicremote-tests-" + Guid.NewGuid().ToString("N"));
+
+    static Sandboxed()
+    {
+        Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
+        Environment.SetEnvironmentVariable("APPDATA", Home);
+        Environment.SetEnvironmentVariable("BASICREMOTE_UPDATE_FEED", "off");
+        Environment.SetEnvironmentVariable("BASICREMOTE_UPDATE_DEV", "off");
+    }
+
+    protected static string ConfigFile => Path.Combine(ConfigManager.Dir, "config.ini");
+}
