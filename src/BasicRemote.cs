@@ -219,8 +219,9 @@ namespace BasicRemote
     internal sealed class HmAccount
     {
         // This client has no page to inherit an origin from, so it is named once here.
-        public const string App = "https://app.torrolix.example";
-        public const string Url = "https://YOUR_PROJECT.supabase.co";
+        // BASICREMOTE_ACCOUNT_APP and BASICREMOTE_ACCOUNT_URL point them elsewhere.
+        public static readonly string App = Environment.GetEnvironmentVariable("BASICREMOTE_ACCOUNT_APP") is { Length: > 0 } app ? app.TrimEnd('/') : "https://app.torrolix.example";
+        public static readonly string Url = Environment.GetEnvironmentVariable("BASICREMOTE_ACCOUNT_URL") is { Length: > 0 } url ? url.TrimEnd('/') : "https://YOUR_PROJECT.supabase.co";
         public const string Anon = "YOUR_SUPABASE_PUBLISHABLE_KEY";
         public const string Bucket = "calvitor-drive";
 

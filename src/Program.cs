@@ -31,6 +31,8 @@ internal sealed class Tray : ApplicationContext
 	private readonly NotifyIcon _icon;
 	private readonly CardForm _card;
 	private readonly UpdateService _updates;
+	private readonly HmAccount _account = HmAccount.Load();
+	private SignInForm? _signIn;
 	private PongSettingsForm? _settings;
 	private PongGame? _game;
 	private PongSounds? _sounds;
@@ -51,6 +53,15 @@ internal sealed class Tray : ApplicationContext
 		menu.Items.Add("Show code", null, (_, _) => ShowCard());
 		menu.Items.Add("Play pong", null, (_, _) => PlayPong());
 		menu.Items.Add("Pong settings…", null, (_, _) => ShowSettings());
+		ToolStripItem signIn = menu.Items.Add("Sign in…", null, (_, _) => SignIn());
+		ToolStripItem signOut = menu.Items.Add("Sign out", null, async (_, _) =>
+		{
+			await _account.SignOutAsync(_cfg.ComputerId);
+			_card.Status = "Signed out.";
+		});
+		void Follow() { signIn.Visible = !_account.SignedIn; signOut.Visible = _account.SignedIn; }
+		Follow();
+		_account.Changed += () => _ui.BeginInvoke(new Action(Follow));
 		menu.Items.Add(new ToolStripSeparator());
 		menu.Items.Add("Quit", null, (_, _) => ExitThread());
 		_icon = new NotifyIcon { Icon = SystemIcons.Application, Text = "BasicRemote", ContextMenuStrip = menu, Visible = true };
@@ -60,7 +71,33 @@ internal sealed class Tray : ApplicationContext
 		_updates = new UpdateService(() => _court != null, () => _ui.BeginInvoke(new Action(ExitThread)), ui, () => _card.Visible);
 		ui.BeginInvoke(DispatcherPriority.Normal, new Action(_updates.Start));
 
+		if (_account.SignedIn) SaveComputer();
 		if (Array.IndexOf(args, "--tray") < 0) ShowCard();
+	}
+
+	private void SignIn()
+	{
+		if (_signIn == null || _signIn.IsDisposed)
+		{
+			_signIn = new SignInForm(_account);
+			_signIn.Done += SaveComputer;
+		}
+		_signIn.Show();
+		_signIn.Activate();
+	}
+
+	// The card says whether the account really holds this computer's code.
+	private async void SaveComputer()
+	{
+		string said;
+		try
+		{
+			said = await _account.SaveComputerAsync(_cfg.ComputerId, Environment.MachineName, _cfg.Code, UpdateService.Version)
+				? "Saved in the account " + _account.Email
+				: _account.LastError;
+		}
+		catch (Exception e) { said = e.Message; }
+		_card.Status = said;
 	}
 
 	// The updater's DispatcherTimer ticks only on a thread that runs a Dispatcher, which the
@@ -201,5 +238,71 @@ internal sealed class PongSettingsForm : Form
 		box.ValueChanged += (_, _) => set((double)box.Value);
 		_grid.Controls.Add(new Label { Text = label, AutoSize = true, Anchor = AnchorStyles.Left });
 		_grid.Controls.Add(box);
+	}
+}
+
+// The device-code sign-in: the letters and the page to type them on, then a poll every two seconds.
+internal sealed class SignInForm : Form
+{
+	private readonly HmAccount _account;
+	private readonly Label _text = new() { Dock = DockStyle.Top, Height = 90, TextAlign = ContentAlignment.MiddleCenter };
+	private readonly PictureBox _qr = new() { Dock = DockStyle.Fill, SizeMode = PictureBoxSizeMode.Zoom };
+	private readonly System.Windows.Forms.Timer _poll = new() { Interval = 2000 };
+	private HmAccount.QrRequest? _request;
+	private bool _polling;
+
+	public event Action? Done;
+
+	public SignInForm(HmAccount account)
+	{
+		_account = account;
+		Text = "Sign in";
+		BackColor = Color.Black; ForeColor = Color.White;
+		FormBorderStyle = FormBorderStyle.FixedSingle; MaximizeBox = false;
+		StartPosition = FormStartPosition.CenterScreen;
+		ClientSize = new Size(360, 400);
+		_text.Text = "Asking for a code…";
+		Controls.Add(_qr); Controls.Add(_text);
+		_poll.Tick += (_, _) => Poll();
+	}
+
+	protected override async void OnShown(EventArgs e)
+	{
+		base.OnShown(e);
+		try { _request = await HmAccount.StartAsync(); }
+		catch (Exception x) { _text.Text = x.Message; return; }
+		_text.Text = "Open this page anywhere and type " + _request.Letters + "\n" + _request.Link;
+		_qr.Image = PongPainter.MakeQr(_request.Link);
+		_poll.Start();
+	}
+
+	private async void Poll()
+	{
+		if (_polling || _request == null) return;
+		_polling = true;
+		try
+		{
+			switch (await _account.PollAsync(_request))
+			{
+				case "done": Stop("Signed in."); Done?.Invoke(); Close(); break;
+				case "denied": Stop("The sign-in was denied."); break;
+				case "expired": Stop("The code has expired."); break;
+			}
+		}
+		catch (Exception x) { Stop(x.Message); }
+		finally { _polling = false; }
+	}
+
+	private void Stop(string said)
+	{
+		_poll.Stop();
+		if (!IsDisposed) _text.Text = said;
+	}
+
+	protected override void OnFormClosed(FormClosedEventArgs e)
+	{
+		_poll.Stop();
+		_request = null;
+		base.OnFormClosed(e);
 	}
 }

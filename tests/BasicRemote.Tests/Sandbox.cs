@@ -9,8 +9,22 @@ public abstract class Sandboxed
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "basicremote-tests-" + Guid.NewGuid().ToString("N"));
 
+    public static readonly int Port = FreePort();
+    public static readonly string Server = "http://127.0.0.1:" + Port;
+
+    static int FreePort()
+    {
+        var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        l.Start();
+        int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+        l.Stop();
+        return port;
+    }
+
     static Sandboxed()
     {
+        Environment.SetEnvironmentVariable("BASICREMOTE_ACCOUNT_APP", Server);
+        Environment.SetEnvironmentVariable("BASICREMOTE_ACCOUNT_URL", Server);
         Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Home);
         Environment.SetEnvironmentVariable("APPDATA", Home);
         Environment.SetEnvironmentVariable("BASICREMOTE_UPDATE_FEED", "off");
