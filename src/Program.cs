@@ -32,6 +32,7 @@ internal sealed class Tray : ApplicationContext
 	private readonly CardForm _card;
 	private readonly UpdateService _updates;
 	private readonly HmAccount _account = HmAccount.Load();
+	private readonly PhoneRelay _relay;
 	private SignInForm? _signIn;
 	private PongSettingsForm? _settings;
 	private PongGame? _game;
@@ -48,6 +49,8 @@ internal sealed class Tray : ApplicationContext
 			if (what == nameof(PongSettings.Volume)) _sounds?.Rebuild();
 		};
 		_card = new CardForm(cfg);
+		_relay = new PhoneRelay(cfg);
+		_relay.Start();
 
 		var menu = new ContextMenuStrip { Renderer = new ToolStripProfessionalRenderer(new BlackMenuColors()), ForeColor = Color.White, ShowImageMargin = false };
 		menu.Items.Add("Show code", null, (_, _) => ShowCard());
@@ -139,11 +142,13 @@ internal sealed class Tray : ApplicationContext
 		_court = new PongWindow(_game, _cfg.GuestLinkFor(guest), localId,
 			why => _ui.BeginInvoke(new Action(() => CloseCourt(why))),
 			() => _settings is { IsDisposed: false, Visible: true });
+		_relay.Open(_game, guest);
 		_court.Show();
 	}
 
 	private void CloseCourt(string why)
 	{
+		if (_game != null) _relay.Close(_game, why);
 		_court?.Dispose();
 		_sounds?.Dispose();
 		_court = null; _sounds = null; _game = null;
@@ -152,6 +157,7 @@ internal sealed class Tray : ApplicationContext
 	protected override void ExitThreadCore()
 	{
 		CloseCourt("quit");
+		_relay.Dispose();
 		_icon.Visible = false;
 		_card.Quit();
 		base.ExitThreadCore();

@@ -1,5 +1,6 @@
-// Stand-in for the account service that HmAccount signs in to and saves computers with. It is not
-// that service: a small local server, in memory, with only the calls the program makes. Start it as
+// Stand-in for the account service that HmAccount signs in to and saves computers with, and for the
+// relay and phone page through which phones join this PC's pong court. It is not those services: a
+// small local server, in memory, with only the calls the program makes. Start it as
 //   dotnet run --project stubs/service -- <port> [access token seconds]
 // and it listens on 127.0.0.1:<port>.
 using System.Collections.Concurrent;
@@ -154,12 +155,124 @@ app.MapPost("/storage/v1/object/{**path}", async (HttpRequest r, string path) =>
 app.MapDelete("/storage/v1/object/{**path}", (HttpRequest r, string path) =>
     Deny(r, path, out _) ?? (objects.TryRemove(path, out _) ? Results.Json(new { message = "deleted" }) : Results.Json(new { error = "not_found" }, statusCode: 404)));
 
+// --- the relay: a PC (pc=1) holds its code and its guest codes; a phone joins with one of them ------
+
+var keys = new ConcurrentDictionary<string, (Peer Pc, bool Guest)>();
+app.UseWebSockets();
+
+app.Map("/relay", async (HttpContext ctx) =>
+{
+    if (!ctx.WebSockets.IsWebSocketRequest) { ctx.Response.StatusCode = 400; return; }
+    string key = ctx.Request.Query["k"].ToString();
+    var me = new Peer(await ctx.WebSockets.AcceptWebSocketAsync());
+    if (ctx.Request.Query["pc"] == "1")
+    {
+        keys[key] = (me, false);
+        await foreach (var m in me.Messages())
+        {
+            if ((string?)m["type"] == "guest" && (string?)m["code"] is { Length: > 0 } guest) keys[guest] = (me, true);
+            else if ((string?)m["type"] == "state")
+                foreach (var phone in me.Phones.Values) await phone.Send(m);
+        }
+        foreach (var k in keys.Where(k => k.Value.Pc == me).Select(k => k.Key).ToList()) keys.TryRemove(k, out _);
+        return;
+    }
+
+    if (!keys.TryGetValue(key, out var to) || to.Guest != (ctx.Request.Query["g"] == "1"))
+    {
+        await me.Send(new JsonObject { ["type"] = "error", ["error"] = "no computer with this code" });
+        return;
+    }
+    string id = Token(6);
+    to.Pc.Phones[id] = me;
+    await me.Send(new JsonObject { ["type"] = "hello", ["id"] = id });
+    await foreach (var m in me.Messages())
+    {
+        var type = (string?)m["type"];
+        if (type is not ("join" or "pad" or "leave")) continue;
+        var forward = new JsonObject { ["type"] = type, ["id"] = id };
+        if (type == "join") forward["name"] = ((string?)m["name"] ?? "").Trim() is { Length: > 0 } name ? name[..Math.Min(name.Length, 20)] : "Phone";
+        if (type == "pad") forward["y"] = m["y"]?.DeepClone();
+        await to.Pc.Send(forward);
+    }
+    to.Pc.Phones.TryRemove(id, out _);
+    await to.Pc.Send(new JsonObject { ["type"] = "leave", ["id"] = id });
+});
+
+// The phone page of PhoneUrl: a name and Join, then a strip whose touch or pointer is the paddle.
+app.MapGet("/remote", () => Results.Content(PhonePage(), "text/html"));
+
 app.Run();
+
+static string PhonePage() => """
+    <!doctype html><html><head><meta name="viewport" content="width=device-width,user-scalable=no"><title>Pong</title>
+    <style>body{font-family:sans-serif;background:#000;color:#fff;margin:0;text-align:center}
+    #strip{display:none;height:70vh;margin:1em;background:#222;border-radius:1em;touch-action:none}
+    #pad{position:relative;height:18%;background:#fff;border-radius:1em;top:41%}</style></head>
+    <body><h3 id="score">Connecting…</h3>
+    <p id="ask"><input id="name" placeholder="Your name" maxlength="20"> <button id="join">Join</button></p>
+    <div id="strip"><div id="pad"></div></div>
+    <script>
+    const q = new URLSearchParams(location.search), $ = id => document.getElementById(id);
+    const ws = new WebSocket((location.protocol == 'https:' ? 'wss://' : 'ws://') + location.host + '/relay?k=' +
+      encodeURIComponent(q.get('k') || '') + (q.get('g') == '1' ? '&g=1' : ''));
+    const send = m => ws.readyState == 1 && ws.send(JSON.stringify(m));
+    ws.onmessage = e => {
+      const m = JSON.parse(e.data), s = m.state;
+      if (m.type == 'error') $('score').textContent = m.error;
+      if (m.type == 'hello') $('score').textContent = 'Type a name and join';
+      if (m.type != 'state') return;
+      $('score').textContent = !s.running ? 'The court is closed' :
+        (s.names[0] || '…') + '  ' + s.score[0] + ' : ' + s.score[1] + '  ' + (s.names[1] || '…') + (s.phase == 'waiting' ? ' (waiting)' : '');
+    };
+    ws.onclose = () => $('score').textContent = 'Disconnected';
+    $('join').onclick = () => { send({ type: 'join', name: $('name').value }); $('ask').style.display = 'none'; $('strip').style.display = 'block'; };
+    const move = e => {
+      const r = $('strip').getBoundingClientRect(), y = Math.min(1, Math.max(0, (e.clientY - r.top) / r.height));
+      $('pad').style.top = (y * 82) + '%';
+      send({ type: 'pad', y });
+    };
+    $('strip').onpointermove = move; $('strip').onpointerdown = move;
+    </script></body></html>
+    """;
 
 sealed record SignIn(string Id, string Letters, string Secret, DateTimeOffset Until)
 {
     public string State = "waiting";   // waiting, approved, used, denied, expired
     public string? UserId, Email;
+}
+
+// One WebSocket: JSON text in, and JSON text out one message at a time.
+sealed class Peer(System.Net.WebSockets.WebSocket ws)
+{
+    readonly SemaphoreSlim _sending = new(1, 1);
+    public readonly ConcurrentDictionary<string, Peer> Phones = new();
+
+    public async Task Send(JsonNode m)
+    {
+        await _sending.WaitAsync();
+        try { await ws.SendAsync(System.Text.Encoding.UTF8.GetBytes(m.ToJsonString()), System.Net.WebSockets.WebSocketMessageType.Text, true, default); }
+        catch { }
+        finally { _sending.Release(); }
+    }
+
+    public async IAsyncEnumerable<JsonObject> Messages()
+    {
+        var buffer = new byte[8192];
+        var text = new MemoryStream();
+        while (true)
+        {
+            System.Net.WebSockets.WebSocketReceiveResult r;
+            try { r = await ws.ReceiveAsync(buffer, default); } catch { yield break; }
+            if (r.MessageType == System.Net.WebSockets.WebSocketMessageType.Close) yield break;
+            text.Write(buffer, 0, r.Count);
+            if (!r.EndOfMessage) continue;
+            JsonObject? m = null;
+            try { m = JsonNode.Parse(text.ToArray()) as JsonObject; } catch { }
+            text.SetLength(0);
+            if (m != null) yield return m;
+        }
+    }
 }
 
 sealed record Session(string UserId, string Email)

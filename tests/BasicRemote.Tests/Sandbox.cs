@@ -12,7 +12,7 @@ public abstract class Sandboxed
     public static readonly int Port = FreePort();
     public static readonly string Server = "http://127.0.0.1:" + Port;
 
-    static int FreePort()
+    internal static int FreePort()
     {
         var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();

@@ -13,15 +13,17 @@ public sealed class StandIn : IDisposable
 {
     readonly Process _server;
 
-    public StandIn()
+    public StandIn() : this(Sandboxed.Port) { }
+
+    internal StandIn(int port)
     {
         var dir = new DirectoryInfo(AppContext.BaseDirectory);
         while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
         var dll = Path.Combine(dir.FullName, "stubs", "service", "bin", "Debug", "net10.0", "StandIn.dll");
-        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {Sandboxed.Port} 3600") { UseShellExecute = false })!;
+        _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} 3600") { UseShellExecute = false })!;
         for (int i = 0; i < 100; i++)
         {
-            try { using var c = new TcpClient("127.0.0.1", Sandboxed.Port); return; }
+            try { using var c = new TcpClient("127.0.0.1", port); return; }
             catch (SocketException) { Thread.Sleep(200); }
         }
         throw new Exception("the stand-in did not start from " + dll);
