@@ -228,7 +228,7 @@ internal sealed class UpdateService {
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             ZipFile.ExtractToDirectory(zip, staging);
             var v2 = File.Exists(Path.Combine(staging, "version.txt")) ? File.ReadAllText(Path.Combine(staging, "version.txt")).Trim() : "";
-            var missing = Array.Find(new[] { ExeName, "BasicRemote.dll", "BasicRemote.runtimeconfig.json", "BasicRemote.deps.json" },
+            var missing = Array.Find(new[] { ExeName, "BasicRemote.exe.config" },
                                      f => !File.Exists(Path.Combine(staging, f)));
             if (v2 != version || missing != null) {
                 Log("the zip from " + from + " says " + (v2.Length > 0 ? v2 : "no version") + ", expected " + version +

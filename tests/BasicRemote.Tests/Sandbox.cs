@@ -9,7 +9,16 @@ public abstract class Sandboxed
 {
     public static readonly string Home = Path.Combine(Path.GetTempPath(), "basicremote-tests-" + Guid.NewGuid().ToString("N"));
 
+    public static readonly string Repo = FindRepo();
     public static readonly int Port = FreePort();
+
+    static string FindRepo()
+    {
+        var dir = new DirectoryInfo(AppContext.BaseDirectory);
+        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
+        return dir.FullName;
+    }
+
     public static readonly string Server = "http://127.0.0.1:" + Port;
 
     internal static int FreePort()

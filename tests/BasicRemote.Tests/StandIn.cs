@@ -17,9 +17,7 @@ public sealed class StandIn : IDisposable
 
     internal StandIn(int port)
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs"))) dir = dir.Parent!;
-        var dll = Path.Combine(dir.FullName, "stubs", "service", "bin", "Debug", "net10.0", "StandIn.dll");
+        var dll = Path.Combine(Sandboxed.Repo, "stubs", "service", "bin", "Debug", "net10.0", "StandIn.dll");
         _server = Process.Start(new ProcessStartInfo("dotnet", $"\"{dll}\" {port} 3600") { UseShellExecute = false })!;
         for (int i = 0; i < 100; i++)
         {
