@@ -50,7 +50,7 @@ internal sealed class PhoneRelay : IDisposable
 				await ws.ConnectAsync(Address, _stop.Token);
 				connected = true;
 				_ws = ws;
-				if (_game != null) { Send(new { type = "guest", code = _guest }); Changed(); }
+				if (_game != null) Announce();
 				await Receive(ws);
 			}
 			catch { }
@@ -98,7 +98,13 @@ internal sealed class PhoneRelay : IDisposable
 		_guest = guest;
 		_game = game;
 		game.Changed += Changed;
-		Send(new { type = "guest", code = guest });
+		Announce();
+	}
+
+	// The guest code and the state, to a relay that has not heard them on this connection.
+	private void Announce()
+	{
+		Send(new { type = "guest", code = _guest });
 		Changed();
 	}
 

@@ -12,6 +12,11 @@ using QRCoder;
 // ---------------------------------------------------------------------------
 internal static class PongPainter
 {
+	// Made again only when the scale changes, not on every paint.
+	private static double _fontScale;
+	private static Font? _big, _small;
+	private static readonly StringFormat Centred = new() { Alignment = StringAlignment.Center };
+
 	// The link as a QR code: dark modules on a light quiet zone, as a phone's camera expects.
 	public static Bitmap MakeQr(string link)
 	{
@@ -54,8 +59,14 @@ internal static class PongPainter
 		if (f.Phase is PongGame.Phase.Serve or PongGame.Phase.Play)
 			g.FillRectangle(white, layout.Ball(f.BallX, f.BallY));
 
-		using var big = new Font(FontFamily.GenericMonospace, (float)Math.Max(1, 56 * layout.S), FontStyle.Bold, GraphicsUnit.Pixel);
-		using var small = new Font(FontFamily.GenericSansSerif, (float)Math.Max(1, 22 * layout.S), GraphicsUnit.Pixel);
+		if (_big == null || _small == null || _fontScale != layout.S)
+		{
+			_big?.Dispose(); _small?.Dispose();
+			_big = new Font(FontFamily.GenericMonospace, (float)Math.Max(1, 56 * layout.S), FontStyle.Bold, GraphicsUnit.Pixel);
+			_small = new Font(FontFamily.GenericSansSerif, (float)Math.Max(1, 22 * layout.S), GraphicsUnit.Pixel);
+			_fontScale = layout.S;
+		}
+		Font big = _big, small = _small;
 		Text(g, f.Score0.ToString(), big, white, layout, PongGame.Width / 4, 44);
 		Text(g, f.Score1.ToString(), big, white, layout, PongGame.Width * 3 / 4, 44);
 		Text(g, f.Name0, small, Brushes.Gray, layout, PongGame.Width / 4, 90);
@@ -77,7 +88,7 @@ internal static class PongPainter
 		if (f.OpenSeat)
 		{
 			var under = new RectangleF(x - side / 4f, y + side + 8, side * 1.5f, small.Height * 3);
-			g.DrawString("Scan to play", small, white, under, new StringFormat { Alignment = StringAlignment.Center });
+			g.DrawString("Scan to play", small, white, under, Centred);
 		}
 	}
 

@@ -30,7 +30,6 @@ internal sealed class Tray : ApplicationContext
 	private readonly Control _ui = new();     // marshals calls from other threads onto this one
 	private readonly NotifyIcon _icon;
 	private readonly CardForm _card;
-	private readonly UpdateService _updates;
 	private readonly HmAccount _account = HmAccount.Load();
 	private readonly PhoneRelay _relay;
 	private SignInForm? _signIn;
@@ -71,8 +70,8 @@ internal sealed class Tray : ApplicationContext
 		_icon.DoubleClick += (_, _) => ShowCard();
 
 		Dispatcher ui = StartDispatcher();
-		_updates = new UpdateService(() => _court != null, () => _ui.BeginInvoke(new Action(ExitThread)), ui, () => _card.Visible);
-		ui.BeginInvoke(DispatcherPriority.Normal, new Action(_updates.Start));
+		var updates = new UpdateService(() => _court != null, () => _ui.BeginInvoke(new Action(ExitThread)), ui, () => _card.Visible);
+		ui.BeginInvoke(DispatcherPriority.Normal, new Action(updates.Start));
 
 		if (_account.SignedIn) SaveComputer();
 		if (Array.IndexOf(args, "--tray") < 0) ShowCard();

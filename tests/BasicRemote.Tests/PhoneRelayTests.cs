@@ -2,7 +2,6 @@ using System;
 using System.Net.WebSockets;
 using System.Text;
 using System.Text.Json.Nodes;
-using System.Threading;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -41,12 +40,6 @@ public class PhoneRelayTests : Sandboxed
         public void Dispose() { _ws.Abort(); _ws.Dispose(); }
     }
 
-    static void Until(Func<bool> ok)
-    {
-        for (int i = 0; i < 200 && !ok(); i++) Thread.Sleep(25);
-        Assert.True(ok());
-    }
-
     static (ConfigManager, PhoneRelay, PongGame, string) Court(string server)
     {
         var cfg = ConfigManager.Load();
@@ -65,15 +58,15 @@ public class PhoneRelayTests : Sandboxed
         var (cfg, relay, game, guest) = Court(Server);
         using var _ = relay;
         using var ann = await Phone.Join(Server, guest, true, "Ann");
-        Until(() => game.GetFrame().Name0 == "Ann");
+        Until(() => game.GetFrame().Name0 == "Ann", 5);
         using var bob = await Phone.Join(Server, cfg.Code, false, "Bob");
-        Until(() => game.GetFrame() is { Name1: "Bob", Phase: PongGame.Phase.Serve });
+        Until(() => game.GetFrame() is { Name1: "Bob", Phase: PongGame.Phase.Serve }, 5);
 
         await ann.Send(new JsonObject { ["type"] = "pad", ["y"] = 1.0 });
-        Until(() => { game.Update(0.02); return game.GetFrame().Pad0 > PongGame.WallBottom - game.PaddleH; });
+        Until(() => { game.Update(0.02); return game.GetFrame().Pad0 > PongGame.WallBottom - game.PaddleH; }, 5);
 
         ann.Dispose();
-        Until(() => game.GetFrame() is { Human0: false, Human1: true, OpenSeat: true, Phase: PongGame.Phase.Waiting });
+        Until(() => game.GetFrame() is { Human0: false, Human1: true, OpenSeat: true, Phase: PongGame.Phase.Waiting }, 5);
     }
 
     [Fact]
@@ -84,9 +77,9 @@ public class PhoneRelayTests : Sandboxed
         var (_, relay, game, guest) = Court("http://127.0.0.1:" + port);
         using var _ = relay;
         using var ann = await Phone.Join("http://127.0.0.1:" + port, guest, true, "Ann");
-        Until(() => game.Humans == 1);
+        Until(() => game.Humans == 1, 5);
 
         server.Dispose();
-        Until(() => game.Humans == 0);
+        Until(() => game.Humans == 0, 5);
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Xunit;
 
 namespace BasicRemote.Tests;
 
@@ -38,6 +39,13 @@ public abstract class Sandboxed
         Environment.SetEnvironmentVariable("APPDATA", Home);
         Environment.SetEnvironmentVariable("BASICREMOTE_UPDATE_FEED", "off");
         Environment.SetEnvironmentVariable("BASICREMOTE_UPDATE_DEV", "off");
+    }
+
+    // Polls until ok holds, then asserts it; why tells what was seen when it does not.
+    protected static void Until(Func<bool> ok, double seconds, Func<string>? why = null)
+    {
+        for (int i = 0; i < seconds * 20 && !ok(); i++) System.Threading.Thread.Sleep(50);
+        Assert.True(ok(), why?.Invoke());
     }
 
     protected static string ConfigFile => Path.Combine(ConfigManager.Dir, "config.ini");

@@ -61,12 +61,6 @@ public class UpdateServiceTests : Sandboxed, IDisposable
         return p;
     }
 
-    void Until(Func<bool> ok, int seconds)
-    {
-        for (int i = 0; i < seconds * 10 && !ok(); i++) Thread.Sleep(100);
-        Assert.True(ok(), LogText);
-    }
-
     string Version(string dir) => File.ReadAllText(Path.Combine(dir, "version.txt")).Trim();
 
     public void Dispose()
@@ -84,11 +78,11 @@ public class UpdateServiceTests : Sandboxed, IDisposable
         var dev = Release("1.0.1");
         var old = Run("mono", "\"" + Path.Combine(Install, "BasicRemote.exe") + "\" --tray", ("BASICREMOTE_UPDATE_DEV", dev));
 
-        Until(() => LogText.Contains("] started 1.0.1 in " + Install), 90);
+        Until(() => LogText.Contains("] started 1.0.1 in " + Install), 90, () => LogText);
         Assert.Equal("1.0.1", Version(Install));
         Assert.Equal("1.0.0", Version(Install + ".previous"));
         Assert.Contains("the new version is ready, quitting", LogText);
-        Until(() => old.HasExited, 10);
+        Until(() => old.HasExited, 10, () => LogText);
     }
 
     [Fact]
@@ -104,7 +98,7 @@ public class UpdateServiceTests : Sandboxed, IDisposable
         var before = Directory.GetFiles(Install).ToDictionary(f => f, File.ReadAllBytes);
 
         var apply = Run("mono", "\"" + Path.Combine(staging, "BasicRemote.exe") + "\" --apply-update \"" + Install + "\" 999999");
-        Until(() => apply.HasExited, 60);
+        Until(() => apply.HasExited, 60, () => LogText);
         Assert.Contains("copying 1.0.1 failed, the previous files are back", LogText);
         Assert.Equal(before.Keys.OrderBy(f => f), Directory.GetFiles(Install).OrderBy(f => f));
         foreach (var f in before) Assert.Equal(f.Value, File.ReadAllBytes(f.Key));
@@ -120,7 +114,7 @@ public class UpdateServiceTests : Sandboxed, IDisposable
         Run("mono", "\"" + Path.Combine(Install, "BasicRemote.exe") + "\" --tray",
             ("BASICREMOTE_UPDATE_DEV", "off"), ("BASICREMOTE_UPDATE_FEED", "http://127.0.0.1:" + port));
 
-        Until(() => LogText.Contains("leaving 1.0.1 alone for six hours"), 30);
+        Until(() => LogText.Contains("leaving 1.0.1 alone for six hours"), 30, () => LogText);
         Assert.Contains("does not match build-info.json", LogText);
         Thread.Sleep(3000);
         Assert.Single(Regex.Matches(LogText, "found 1.0.1"));
