@@ -233,6 +233,13 @@ internal sealed class PongSettingsForm : Form
 		_grid.SetColumnSpan(mouse, 2);
 	}
 
+	// The timer goes with the dialog, or it would raise a closed dialog.
+	protected override void Dispose(bool disposing)
+	{
+		if (disposing) _above.Dispose();
+		base.Dispose(disposing);
+	}
+
 	private void Number(string label, double value, double min, double max, decimal step, int decimals, Action<double> set)
 	{
 		var box = new NumericUpDown

@@ -1,4 +1,6 @@
+using System.Diagnostics;
 using System.IO;
+using System.Windows.Forms;
 using Xunit;
 
 namespace BasicRemote.Tests;
@@ -19,5 +21,16 @@ public class TrayTests : Sandboxed
             Assert.Equal(1.75, ConfigManager.Load().Pong.PaddleSize);
         }
         finally { tray.ExitThread(); }
+    }
+
+    [Fact]
+    public void AClosedSettingsDialogLeavesTheLoopRunning()
+    {
+        var dialog = new PongSettingsForm(new PongSettings());
+        dialog.Show();
+        dialog.Close();
+        for (var clock = Stopwatch.StartNew(); clock.ElapsedMilliseconds < 300; System.Threading.Thread.Sleep(10))
+            Application.DoEvents();
+        Assert.True(dialog.IsDisposed);
     }
 }
