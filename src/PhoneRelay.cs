@@ -23,6 +23,7 @@ internal sealed class PhoneRelay : IDisposable
 	private volatile ClientWebSocket? _ws;
 	private volatile PongGame? _game;
 	private string _guest = "";
+	private readonly System.Collections.Generic.HashSet<string> _phones = new();   // the ids joined on this connection
 
 	public PhoneRelay(ConfigManager cfg) => _cfg = cfg;
 
@@ -56,8 +57,9 @@ internal sealed class PhoneRelay : IDisposable
 			catch { }
 			_ws = null;
 			ws.Dispose();
-			// The phones are gone with the connection.
-			if (connected) _game?.LeaveAll();
+			// The phones are gone with the connection; this PC's own player stays.
+			if (connected && _game is PongGame game) foreach (string id in _phones) game.Leave(id);
+			_phones.Clear();
 			try { await Task.Delay(3000, _stop.Token); } catch (TaskCanceledException) { }
 		}
 	}
@@ -86,7 +88,7 @@ internal sealed class PhoneRelay : IDisposable
 		if (id.Length == 0) return;
 		switch ((string?)m!["type"])
 		{
-			case "join": game.Join(id, (string?)m["name"] is { Length: > 0 } name ? name : "Phone"); break;
+			case "join": _phones.Add(id); game.Join(id, (string?)m["name"] is { Length: > 0 } name ? name : "Phone"); break;
 			case "pad": if (m["y"] is JsonValue y && y.TryGetValue(out double y01)) game.SetPad(id, y01); break;
 			case "leave": game.Leave(id); break;
 		}

@@ -70,16 +70,17 @@ public class PhoneRelayTests : Sandboxed
     }
 
     [Fact]
-    public async Task ADroppedRelayEmptiesTheCourt()
+    public async Task ADroppedRelayTakesOnlyThePhonesOffTheCourt()
     {
         int port = FreePort();
         var server = new StandIn(port);
         var (_, relay, game, guest) = Court("http://127.0.0.1:" + port);
         using var _ = relay;
+        game.Join("pc-this", "Me");
         using var ann = await Phone.Join("http://127.0.0.1:" + port, guest, true, "Ann");
-        Until(() => game.Humans == 1, 5);
+        Until(() => game.Humans == 2, 5);
 
         server.Dispose();
-        Until(() => game.Humans == 0, 5);
+        Until(() => game.GetFrame() is { Name0: "Me", Human1: false, Phase: PongGame.Phase.Waiting }, 5);
     }
 }
