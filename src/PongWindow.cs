@@ -106,12 +106,12 @@ internal sealed class PongWindow : IDisposable
 				_forms.Add(curtain);
 			}
 
-		_court = new CourtForm(_game, _link, _localId, r => Fail(r), _settingsOpen);
+		_court = new CourtForm(_game, _link, _localId, r => Quit(r), _settingsOpen);
 		Place(_court, active.Bounds);
 		_forms.Add(_court);
 
 		foreach (Form f in _forms)
-			f.FormClosed += (_, _) => Fail("window closed");
+			f.FormClosed += (_, _) => Quit("window closed");
 
 		// This sends a synthetic press and release of an unused key before Activate and
 		// SetForegroundWindow.
@@ -137,7 +137,7 @@ internal sealed class PongWindow : IDisposable
 		if (t >= 1) _fade.Stop();
 	}
 
-	private void Fail(string why)
+	private void Quit(string why)
 	{
 		// Dispose closes the forms, which raises FormClosed, and this guard keeps that from
 		// reporting a second quit.
@@ -197,7 +197,7 @@ internal sealed class PongWindow : IDisposable
 	{
 		private readonly PongGame _game;
 		private readonly string? _localId;
-		private readonly Action<string> _fail;
+		private readonly Action<string> _quit;
 		private readonly Func<bool> _settingsOpen;
 		private Bitmap? _qr;
 		private double _last;
@@ -217,9 +217,9 @@ internal sealed class PongWindow : IDisposable
 		private double _localY = 0.5;   // this seat's own paddle
 		private bool _localMoved = false;
 
-		public CourtForm(PongGame game, string link, string? localId, Action<string> fail, Func<bool> settingsOpen)
+		public CourtForm(PongGame game, string link, string? localId, Action<string> quit, Func<bool> settingsOpen)
 		{
-			_game = game; _localId = localId; _fail = fail; _settingsOpen = settingsOpen;
+			_game = game; _localId = localId; _quit = quit; _settingsOpen = settingsOpen;
 			FormBorderStyle = FormBorderStyle.None;
 			StartPosition = FormStartPosition.Manual;
 			ShowInTaskbar = false;
@@ -287,7 +287,7 @@ internal sealed class PongWindow : IDisposable
 				bool quit = (escDown && !_escWasDown) || ((esc & 1) != 0);
 				_escWasDown = escDown;
 				// Returns right away, so this tick neither updates nor paints after quitting.
-				if (quit && !_settingsOpen()) { _fail("Esc (polled)"); return; }
+				if (quit && !_settingsOpen()) { _quit("Esc (polled)"); return; }
 
 				// This seat's paddle: arrow keys or W/S while the court has focus,
 				// the mouse through OnMouseMove.
@@ -337,7 +337,7 @@ internal sealed class PongWindow : IDisposable
 				// _running is cleared first so that later ticks do nothing while the quit is
 				// handled.
 				_running = false;
-				_fail("error: " + ex.Message);
+				_quit("error: " + ex.Message);
 			}
 		}
 
@@ -360,7 +360,7 @@ internal sealed class PongWindow : IDisposable
 		{
 			base.OnMouseDoubleClick(e);
 			if (e.Button == MouseButtons.Left)
-				BeginInvoke(new Action(() => _fail("double-click")));
+				BeginInvoke(new Action(() => _quit("double-click")));
 		}
 
 		protected override void OnKeyDown(KeyEventArgs e)
@@ -368,7 +368,7 @@ internal sealed class PongWindow : IDisposable
 			base.OnKeyDown(e);
 			// While the settings dialog is open, Esc belongs to that dialog.
 			if (e.KeyCode == Keys.Escape && !_settingsOpen())
-				BeginInvoke(new Action(() => _fail("Esc (key event)")));
+				BeginInvoke(new Action(() => _quit("Esc (key event)")));
 		}
 
 		protected override void OnPaint(PaintEventArgs e)
