@@ -301,10 +301,10 @@ internal sealed class PongGame
     bool Touches(int s)
     {
         double r = BallSize / 2;
-        // Hard-coded faces match PaddleInset = 40 and PaddleW = 16: seat 0 spans x 40..56 and seat
-        // 1 spans 1144..1160, so changing either constant means changing these literals too.
-        double pw = s == 0 ? 56.0 : 1144.0, pface = s == 0 ? PaddleInset : 1160.0;
-        bool inX = s == 0 ? (_bx - r <= pw && _bx + r >= pface) : (_bx + r >= pw && _bx - r <= pface);
+        // Seat 0 spans x 40..56 and seat 1 spans 1144..1160; the front is the face the ball meets.
+        double front = s == 0 ? PaddleInset + PaddleW : Width - PaddleInset - PaddleW,
+               back = s == 0 ? PaddleInset : Width - PaddleInset;
+        bool inX = s == 0 ? (_bx - r <= front && _bx + r >= back) : (_bx + r >= front && _bx - r <= back);
         return inX && Math.Abs(_by - _pad[s]) <= PaddleH / 2 + r;
     }
 
@@ -325,7 +325,7 @@ internal sealed class PongGame
         // Pushes the ball just clear of the paddle face (x = 64 or 1136) so the next sub-step
         // cannot touch the same paddle again; the velocity sign test in StepBall is a second
         // guard.
-        _bx = s == 0 ? (PaddleInset + 16 + r) : (Width - PaddleInset - 16 - r);
+        _bx = s == 0 ? (PaddleInset + PaddleW + r) : (Width - PaddleInset - PaddleW - r);
         _sounds.Add("paddle");
     }
 
