@@ -509,9 +509,7 @@ namespace BasicRemote
                 if (res == null) return false;
                 if (!res.IsSuccessStatusCode)
                 {
-                    var detail = ((int)res.StatusCode).ToString();
-                    var text_ = await res.Content.ReadAsStringAsync();
-                    LastError = "save " + detail + ": " + text_;
+                    LastError = "save " + (int)res.StatusCode + ": " + await res.Content.ReadAsStringAsync();
                     return false;
                 }
             }
