@@ -148,16 +148,16 @@ internal sealed class UpdateService {
         // 1. this PC's own build
         if (_devDir.Length > 0 && Directory.Exists(_devDir)) {
             var info = Path.Combine(_devDir, InfoName);
-            var wantZip = Path.Combine(_devDir, ZipName);
-            if (File.Exists(info) && File.Exists(wantZip)) {
+            var devZip = Path.Combine(_devDir, ZipName);
+            if (File.Exists(info) && File.Exists(devZip)) {
                 var (version, sha) = ReadInfo(File.ReadAllText(info));
                 if (IsNewer(current, version) && !Refused(version)) {
-                    var took = File.GetLastWriteTimeUtc(wantZip);
-                    var wrote = File.GetLastWriteTimeUtc(info);
+                    var zipWritten = File.GetLastWriteTimeUtc(devZip);
+                    var infoWritten = File.GetLastWriteTimeUtc(info);
                     // a zip more than two minutes older than its build-info.json belongs to an earlier build
-                    if (took >= wrote.AddMinutes(-2)) {
+                    if (zipWritten >= infoWritten.AddMinutes(-2)) {
                         var tmp = TempZip(version);
-                        File.Copy(wantZip, tmp, true);
+                        File.Copy(devZip, tmp, true);
                         if (ShaOk(tmp, sha, version)) {
                             Log("found " + version + " in " + _devDir);
                             return (version, tmp, _devDir);
@@ -183,14 +183,14 @@ internal sealed class UpdateService {
         var (rv, rsha) = ReadInfo(txt);
         if (!IsNewer(current, rv) || Refused(rv)) return null;
         Log("found " + rv + " on " + _feed + " (this is " + current + ")");
-        var zip2 = TempZip(rv);
+        var zip = TempZip(rv);
         using (var res = Http.GetAsync(_feed + "/" + ZipName + "?v=" + rv + "&t=" + bust).GetAwaiter().GetResult()) {
             res.EnsureSuccessStatusCode();
-            using var fs = new FileStream(zip2, FileMode.Create, FileAccess.Write, FileShare.None);
+            using var fs = new FileStream(zip, FileMode.Create, FileAccess.Write, FileShare.None);
             res.Content.CopyToAsync(fs).GetAwaiter().GetResult();
         }
-        if (!ShaOk(zip2, rsha, rv)) { Refuse(rv); return null; }
-        return (rv, zip2, _feed);
+        if (!ShaOk(zip, rsha, rv)) { Refuse(rv); return null; }
+        return (rv, zip, _feed);
     }
 
     private bool Refused(string v) => v == _refused && DateTime.UtcNow < _refusedUntilUtc;
@@ -227,11 +227,11 @@ internal sealed class UpdateService {
         try {
             if (Directory.Exists(staging)) Directory.Delete(staging, true);
             ZipFile.ExtractToDirectory(zip, staging);
-            var v2 = File.Exists(Path.Combine(staging, "version.txt")) ? File.ReadAllText(Path.Combine(staging, "version.txt")).Trim() : "";
+            var zipVersion = File.Exists(Path.Combine(staging, "version.txt")) ? File.ReadAllText(Path.Combine(staging, "version.txt")).Trim() : "";
             var missing = Array.Find(new[] { ExeName, "BasicRemote.exe.config" },
                                      f => !File.Exists(Path.Combine(staging, f)));
-            if (v2 != version || missing != null) {
-                Log("the zip from " + from + " says " + (v2.Length > 0 ? v2 : "no version") + ", expected " + version +
+            if (zipVersion != version || missing != null) {
+                Log("the zip from " + from + " says " + (zipVersion.Length > 0 ? zipVersion : "no version") + ", expected " + version +
                     (missing != null ? "; it has no " + missing : ""));
                 return null;                // leave the folder for the clear-up
             }
