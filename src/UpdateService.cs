@@ -142,7 +142,7 @@ internal sealed class UpdateService {
     }
 
     // Either a build from this PC's own tree, or the release on the website. Only newer versions are taken.
-    // { version, zip, sourceLabel }
+    // { version, zip, from }
     private (string version, string zip, string from)? FindNewer() {
         string current = Version;
         // 1. this PC's own build
