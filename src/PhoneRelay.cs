@@ -45,11 +45,9 @@ internal sealed class PhoneRelay : IDisposable
 		while (!_stop.IsCancellationRequested)
 		{
 			var ws = new ClientWebSocket();
-			bool connected = false;
 			try
 			{
 				await ws.ConnectAsync(Address, _stop.Token);
-				connected = true;
 				_ws = ws;
 				if (_game != null) Announce();
 				await Receive(ws);
@@ -58,7 +56,7 @@ internal sealed class PhoneRelay : IDisposable
 			_ws = null;
 			ws.Dispose();
 			// The phones are gone with the connection; this PC's own player stays.
-			if (connected && _game is PongGame game) foreach (string id in _phones) game.Leave(id);
+			if (_game is PongGame game) foreach (string id in _phones) game.Leave(id);
 			_phones.Clear();
 			try { await Task.Delay(3000, _stop.Token); } catch (TaskCanceledException) { }
 		}
